@@ -86,7 +86,12 @@ namespace ZalraRo.Ports
         // serial::Serial::read(uint8_t*, size_t)
         public static ulong bof(serial.Serial* port, byte* buffer, ulong size)
         {
-            int deadline = Environment.TickCount + port->timeout;
+            return readBy(port, buffer, size, Environment.TickCount + port->timeout);
+        }
+
+        // Reads up to size bytes, waiting for them until the deadline (in Environment.TickCount).
+        static ulong readBy(serial.Serial* port, byte* buffer, ulong size, int deadline)
+        {
             ulong done = 0;
             while (done < size && wait(port, POLLIN, deadline - Environment.TickCount)) {
                 long got = read(port->fd, buffer + done, size - done);
@@ -201,11 +206,8 @@ namespace ZalraRo.Ports
             int deadline = Environment.TickCount + port->timeout;
             var line = new MemoryStream();
             byte b;
-            while (!endsWith(line, eol) && wait(port, POLLIN, deadline - Environment.TickCount)) {
-                if (read(port->fd, &b, 1) != 1)
-                    break;
+            while (!endsWith(line, eol) && readBy(port, &b, 1, deadline) == 1)
                 line.WriteByte(b);
-            }
             return newString(line.GetBuffer(), (int)line.Length);
         }
 
