@@ -36,6 +36,19 @@ namespace Tests
         }
 
         [Fact]
+        public void CommandsQueuedFromTwoThreadsAreAllKept()
+        {
+            var connection = new IRConnection(module.PortName);
+            Parallel.For(0, 2, i =>
+            {
+                for (int n = 0; n < 100000; n++)
+                    connection.CommandSend(n);
+            });
+            Assert.Equal(200000, connection.PacketsInQueue());
+            connection.Close();
+        }
+
+        [Fact]
         public void PacketsAreAtTextAndAnswersCarryTheCommand()
         {
             var send = new IRConnection.IRPacket(IRPacketType.SendCommand, "3", "500");

@@ -161,6 +161,7 @@ namespace ZalraRo.IRLib
         const string AT_INIT_RESPONSE = "#OK";
         private SerialPort _serialPort;
         private IRPacket _currentPacket;
+        private Thread _readerThread;
 
         internal static bool isDetectionStarted = false;
 
@@ -274,7 +275,7 @@ namespace ZalraRo.IRLib
         }
 
         /// <summary>
-        /// Returns false when a detection is already running; the flag is set after the thread
+        /// Returns false when a detection is already running; the flag is set before the thread
         /// starts and cleared by the worker, without locking.
         /// </summary>
         public static bool StartDetectDevices(Action<List<string>> finishCallback)
@@ -282,12 +283,12 @@ namespace ZalraRo.IRLib
             if (isDetectionStarted)
                 return false;
 
+            isDetectionStarted = true;
             var thread = new Thread(() =>
             {
                 detectDevices(finishCallback);
             });
             thread.Start();
-            isDetectionStarted = true;
             return true;
         }
 
@@ -296,18 +297,22 @@ namespace ZalraRo.IRLib
         public event EventHandler ConnectionLost;
         
         /// <summary>
-        /// Starts a new reader thread on every call, even if the port was already open.
+        /// Opens the port if it is closed and starts a reader thread unless one is still running.
         /// </summary>
         public void Open()
         {
             if (_serialPort != null && !_serialPort.IsOpen())
                 _serialPort.Open();
 
+            if (_readerThread != null && _readerThread.IsAlive)
+                return;
+
             var thread = new Thread(() =>
             {
                 IRSerialThread();
             });
             thread.Start();
+            _readerThread = thread;
         }
 
         /// <summary>
@@ -385,12 +390,14 @@ namespace ZalraRo.IRLib
         /// </summary>
         public void ClearQueue()
         {
-            _packetQueue.Clear();
+            lock (_packetQueue)
+                _packetQueue.Clear();
         }
 
         public int PacketsInQueue()
         {
-            return _packetQueue.Count;
+            lock (_packetQueue)
+                return _packetQueue.Count;
         }
 
         /// <summary>
@@ -434,23 +441,28 @@ namespace ZalraRo.IRLib
                                     // Dispatcher.Invoke blocks this thread until the handler
                                     // returns, so the buffer and current packet are reset only
                                     // after subscribers have read them.
-                                    Application.Current.Dispatcher.Invoke(new Action(() => OnPacketAnswerReceived((new ScanPacketEventArgs(_currentPacket.Type, res, _recvBuffer, _currentPacket)))));
+                                    if (Application.Current != null)
+                                        Application.Current.Dispatcher.Invoke(new Action(() => OnPacketAnswerReceived((new ScanPacketEventArgs(_currentPacket.Type, res, _recvBuffer, _currentPacket)))));
                                 }
                                 else if(_currentPacket.Type == IRPacketType.SendCommand)
                                 {
-                                    Application.Current.Dispatcher.Invoke(new Action(() => OnPacketAnswerReceived((new SendPacketEventArgs(_currentPacket.Type, res, _recvBuffer, _currentPacket)))));
+                                    if (Application.Current != null)
+                                        Application.Current.Dispatcher.Invoke(new Action(() => OnPacketAnswerReceived((new SendPacketEventArgs(_currentPacket.Type, res, _recvBuffer, _currentPacket)))));
                                 }
                                 else if(_currentPacket.Type == IRPacketType.ReadPronto)
                                 {
-                                    Application.Current.Dispatcher.Invoke(new Action(() => OnPacketAnswerReceived((new ProntoReadPacketEventArgs(_currentPacket.Type, res, _recvBuffer, _currentPacket)))));
+                                    if (Application.Current != null)
+                                        Application.Current.Dispatcher.Invoke(new Action(() => OnPacketAnswerReceived((new ProntoReadPacketEventArgs(_currentPacket.Type, res, _recvBuffer, _currentPacket)))));
                                 }
                                 else if(_currentPacket.Type == IRPacketType.WritePronto)
                                 {
-                                    Application.Current.Dispatcher.Invoke(new Action(() => OnPacketAnswerReceived((new ProntoWritePacketEventArgs(_currentPacket.Type, res, _recvBuffer, _currentPacket)))));
+                                    if (Application.Current != null)
+                                        Application.Current.Dispatcher.Invoke(new Action(() => OnPacketAnswerReceived((new ProntoWritePacketEventArgs(_currentPacket.Type, res, _recvBuffer, _currentPacket)))));
                                 }
                                 else
                                 {
-                                    Application.Current.Dispatcher.Invoke(new Action(() => OnPacketAnswerReceived((new PacketEventArgs(_currentPacket.Type, res, _recvBuffer)))));
+                                    if (Application.Current != null)
+                                        Application.Current.Dispatcher.Invoke(new Action(() => OnPacketAnswerReceived((new PacketEventArgs(_currentPacket.Type, res, _recvBuffer)))));
                                 }
                                 
                                 // A new list is made instead of clearing, because the event args
@@ -488,8 +500,11 @@ namespace ZalraRo.IRLib
                 if ((_packetQueue.Count > 0 && _currentPacket == null) || (_currentPacket != null && _timeoutTime <= DateTime.Now))
                 {
                     //Packet is in queue
-                    if (_packetQueue.Count > 0 && _currentPacket == null)
-                        _currentPacket = _packetQueue.Dequeue();
+                    lock (_packetQueue)
+                        if (_packetQueue.Count > 0 && _currentPacket == null)
+                            _currentPacket = _packetQueue.Dequeue();
+                    // ClearQueue may have emptied the queue since the check above.
+                    if (_currentPacket == null) continue;
 
                     // The deadline is reset on every write, including resends, so a scan gets 35 s
                     // per attempt and other commands get 4 s per attempt.
@@ -501,7 +516,8 @@ namespace ZalraRo.IRLib
                     Console.WriteLine("SENT>{0}", _currentPacket.ToString());
                     _serialPort.WriteLine(_currentPacket.ToString());
 
-                    Application.Current.Dispatcher.Invoke(new Action(() => OnPacketSent((new PacketEventArgs(_currentPacket.Type, IRResult.None, null)))));
+                    if (Application.Current != null)
+                        Application.Current.Dispatcher.Invoke(new Action(() => OnPacketSent((new PacketEventArgs(_currentPacket.Type, IRResult.None, null)))));
                 }
             }
         }
@@ -512,7 +528,8 @@ namespace ZalraRo.IRLib
         public void SendCommand(IRPacketType type, params Object[] arguments)
         {
             var packet = new IRPacket(type, arguments.Where((x) => x != null).Select((x) => x.ToString()).ToArray());
-            _packetQueue.Enqueue(packet);
+            lock (_packetQueue)
+                _packetQueue.Enqueue(packet);
             
         }
 
