@@ -11,8 +11,8 @@ namespace ZalraRo.Ports
         public SerialPort(string portName, int baudRate, int timeout)
         {
             unsafe {
-                m_Impl = Module1.bxa(portName, baudRate, timeout);
-                m_newLine = Module1.bxe("\n");
+                m_Impl = Module1.newSerial(portName, baudRate, timeout);
+                m_newLine = Module1.newString("\n");
             }
         }
 
@@ -25,13 +25,13 @@ namespace ZalraRo.Ports
         {
             get {
                 unsafe {
-                    return Module1.bxf(m_newLine);
+                    return Module1.toManagedString(m_newLine);
                 }
             }
             set {
                 unsafe {
-                    std.aj* newLine = Module1.bxe(value);
-                    Module1.bxg(m_newLine);
+                    std.basic_string* newLine = Module1.newString(value);
+                    Module1.deleteString(m_newLine);
                     m_newLine = newLine;
                 }
             }
@@ -40,25 +40,25 @@ namespace ZalraRo.Ports
         public void Open()
         {
             unsafe {
-                Module1.bxb(m_Impl);
+                Module1.serialOpen(m_Impl);
             }
         }
 
         public void Close()
         {
             unsafe {
-                Module1.bxc(m_Impl);
+                Module1.serialClose(m_Impl);
             }
         }
 
         public void WriteLine(string text)
         {
             unsafe {
-                std.aj* line = Module1.bxe(text + NewLine);
+                std.basic_string* line = Module1.newString(text + NewLine);
                 try {
-                    Module1.bxh(m_Impl, line);
+                    Module1.serialWrite(m_Impl, line);
                 } finally {
-                    Module1.bxg(line);
+                    Module1.deleteString(line);
                 }
             }
         }
@@ -70,35 +70,35 @@ namespace ZalraRo.Ports
         public string ReadLine()
         {
             unsafe {
-                std.aj* line = Module1.bxi(m_Impl, m_newLine);
+                std.basic_string* line = Module1.serialReadline(m_Impl, m_newLine);
                 try {
-                    string text = Module1.bxf(line);
+                    string text = Module1.toManagedString(line);
                     string newLine = NewLine;
                     if (!text.EndsWith(newLine, StringComparison.Ordinal))
                         throw new TimeoutException("No whole line came within the read timeout.");
                     return text.Substring(0, text.Length - newLine.Length);
                 } finally {
-                    Module1.bxg(line);
+                    Module1.deleteString(line);
                 }
             }
         }
 
         // The destructor's body: releases what the finalizer's body releases.
-        void bxs()
+        void Destructor()
         {
-            bxt();
+            Finalizer();
         }
 
         // The finalizer's body: deletes the native port and line-ending string.
-        void bxt()
+        void Finalizer()
         {
             unsafe {
                 if (m_Impl != null) {
-                    Module1.bxd(m_Impl);
+                    Module1.deleteSerial(m_Impl);
                     m_Impl = null;
                 }
                 if (m_newLine != null) {
-                    Module1.bxg(m_newLine);
+                    Module1.deleteString(m_newLine);
                     m_newLine = null;
                 }
             }

@@ -8,20 +8,20 @@ namespace ZalraRo.Ports
     public partial class SerialPort : IDisposable
     {
         unsafe serial.Serial* m_Impl;
-        unsafe std.aj* m_newLine;
+        unsafe std.basic_string* m_newLine;
 
         [return: MarshalAs(UnmanagedType.U1)]
         public bool IsOpen()
         {
             unsafe {
-                return Module1.boa(m_Impl);
+                return Module1.serialIsOpen(m_Impl);
             }
         }
 
         public int Available()
         {
             unsafe {
-                return (int)Module1.bob(m_Impl);
+                return (int)Module1.serialAvailable(m_Impl);
             }
         }
 
@@ -32,17 +32,17 @@ namespace ZalraRo.Ports
                 int bytesRead = 0;
                 ulong len = (ulong)size;
 
-                tmpBuffer = (byte*)Module1.bwe(len);
+                tmpBuffer = (byte*)Module1.newArray(len);
                 try {
-                    bytesRead = (int)Module1.bof(m_Impl, tmpBuffer, len);
+                    bytesRead = (int)Module1.serialRead(m_Impl, tmpBuffer, len);
                     IntPtr tmpptr = new IntPtr(tmpBuffer);
                     // Marshal.Copy fills buffer from index 0 with bytesRead bytes and throws,
                     // rather than writing past the end, if buffer is shorter.
                     Marshal.Copy(tmpptr, buffer, 0, bytesRead);
                 } finally {
                     // Runs even when the read or copy throws, so tmpBuffer is handed to
-                    // Module1.bwi on every path.
-                    Module1.bwi(tmpBuffer);
+                    // Module1.deleteArray on every path.
+                    Module1.deleteArray(tmpBuffer);
                 }
                 return (ulong)bytesRead;
             }
@@ -52,9 +52,9 @@ namespace ZalraRo.Ports
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing) {
-                bxs();
+                Destructor();
             } else {
-                bxt();
+                Finalizer();
             }
         }
 

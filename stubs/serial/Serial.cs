@@ -1,8 +1,8 @@
 // Stand-in for the native layer of ZalraRo.Ports.SerialPort: the native serial library
-// (serial.Serial), the C runtime's string (std.aj) and the native calls that the mixed-mode class
-// made through Module1. It does the real work on the tty through libc (open, termios raw mode and
-// baud rate, poll for the read timeout, read, write, ioctl FIONREAD, close) and keeps its native
-// memory through Marshal.AllocHGlobal/FreeHGlobal.
+// (serial.Serial), the C++ standard library's string (std.basic_string) and the native calls that
+// the mixed-mode class made through Module1. It does the real work on the tty through libc (open,
+// termios raw mode and baud rate, poll for the read timeout, read, write, ioctl FIONREAD, close)
+// and keeps its native memory through Marshal.AllocHGlobal/FreeHGlobal.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -28,7 +28,7 @@ namespace std
     /// <summary>
     /// A native string: its bytes and their count.
     /// </summary>
-    internal unsafe struct aj
+    internal unsafe struct basic_string
     {
         public byte* text;
         public ulong size;
@@ -63,13 +63,13 @@ namespace ZalraRo.Ports
         [DllImport("libc", SetLastError = true)] static extern int cfsetspeed(byte* termios, uint speed);
 
         // serial::Serial::isOpen
-        public static bool boa(serial.Serial* port)
+        public static bool serialIsOpen(serial.Serial* port)
         {
             return port->fd >= 0;
         }
 
         // serial::Serial::available
-        public static ulong bob(serial.Serial* port)
+        public static ulong serialAvailable(serial.Serial* port)
         {
             int count;
             if (port->fd < 0 || ioctl(port->fd, FIONREAD, out count) < 0)
@@ -78,13 +78,13 @@ namespace ZalraRo.Ports
         }
 
         // operator new[]
-        public static void* bwe(ulong size)
+        public static void* newArray(ulong size)
         {
             return (void*)Marshal.AllocHGlobal((IntPtr)(long)size);
         }
 
         // serial::Serial::read(uint8_t*, size_t)
-        public static ulong bof(serial.Serial* port, byte* buffer, ulong size)
+        public static ulong serialRead(serial.Serial* port, byte* buffer, ulong size)
         {
             return readBy(port, buffer, size, Environment.TickCount + port->timeout);
         }
@@ -104,13 +104,13 @@ namespace ZalraRo.Ports
         }
 
         // operator delete[]
-        public static void bwi(void* buffer)
+        public static void deleteArray(void* buffer)
         {
             Marshal.FreeHGlobal((IntPtr)buffer);
         }
 
         // new serial::Serial(port, baudrate, timeout), which opens the port at once
-        public static serial.Serial* bxa(string portName, int baudRate, int timeout)
+        public static serial.Serial* newSerial(string portName, int baudRate, int timeout)
         {
             var port = (serial.Serial*)Marshal.AllocHGlobal(sizeof(serial.Serial));
             port->fd = -1;
@@ -118,16 +118,16 @@ namespace ZalraRo.Ports
             port->baudrate = baudRate;
             port->port = Marshal.StringToHGlobalAnsi(portName);
             try {
-                bxb(port);
+                serialOpen(port);
             } catch {
-                bxd(port);
+                deleteSerial(port);
                 throw;
             }
             return port;
         }
 
         // serial::Serial::open
-        public static void bxb(serial.Serial* port)
+        public static void serialOpen(serial.Serial* port)
         {
             if (port->fd >= 0)
                 return;
@@ -150,7 +150,7 @@ namespace ZalraRo.Ports
         }
 
         // serial::Serial::close
-        public static void bxc(serial.Serial* port)
+        public static void serialClose(serial.Serial* port)
         {
             if (port->fd >= 0)
                 close(port->fd);
@@ -158,35 +158,35 @@ namespace ZalraRo.Ports
         }
 
         // delete serial::Serial
-        public static void bxd(serial.Serial* port)
+        public static void deleteSerial(serial.Serial* port)
         {
-            bxc(port);
+            serialClose(port);
             Marshal.FreeHGlobal(port->port);
             Marshal.FreeHGlobal((IntPtr)port);
         }
 
         // new std::string from a managed string
-        public static std.aj* bxe(string text)
+        public static std.basic_string* newString(string text)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             return newString(bytes, bytes.Length);
         }
 
         // std::string to a managed string
-        public static string bxf(std.aj* str)
+        public static string toManagedString(std.basic_string* str)
         {
             return Encoding.UTF8.GetString(str->text, (int)str->size);
         }
 
         // delete std::string
-        public static void bxg(std.aj* str)
+        public static void deleteString(std.basic_string* str)
         {
-            bwi(str->text);
+            deleteArray(str->text);
             Marshal.FreeHGlobal((IntPtr)str);
         }
 
         // serial::Serial::write(std::string)
-        public static ulong bxh(serial.Serial* port, std.aj* data)
+        public static ulong serialWrite(serial.Serial* port, std.basic_string* data)
         {
             ulong done = 0;
             while (done < data->size) {
@@ -201,7 +201,7 @@ namespace ZalraRo.Ports
 
         // serial::Serial::readline(eol): the bytes up to and with eol, or those that came before
         // the timeout
-        public static std.aj* bxi(serial.Serial* port, std.aj* eol)
+        public static std.basic_string* serialReadline(serial.Serial* port, std.basic_string* eol)
         {
             int deadline = Environment.TickCount + port->timeout;
             var line = new MemoryStream();
@@ -211,16 +211,16 @@ namespace ZalraRo.Ports
             return newString(line.GetBuffer(), (int)line.Length);
         }
 
-        static std.aj* newString(byte[] bytes, int count)
+        static std.basic_string* newString(byte[] bytes, int count)
         {
-            var str = (std.aj*)Marshal.AllocHGlobal(sizeof(std.aj));
+            var str = (std.basic_string*)Marshal.AllocHGlobal(sizeof(std.basic_string));
             str->size = (ulong)count;
-            str->text = (byte*)bwe(str->size + 1);
+            str->text = (byte*)newArray(str->size + 1);
             Marshal.Copy(bytes, 0, (IntPtr)str->text, count);
             return str;
         }
 
-        static bool endsWith(MemoryStream line, std.aj* eol)
+        static bool endsWith(MemoryStream line, std.basic_string* eol)
         {
             if (eol->size == 0 || (ulong)line.Length < eol->size)
                 return false;
