@@ -169,7 +169,7 @@ namespace ZalraRo.IRLib
         /// Opens the port at 9600 baud with a 100 ms timeout, sends AT_INIT and reads up to 10
         /// lines looking for "#OK"; the port is closed on every path.
         /// </summary>
-        private static Tuple<string, bool> task(string portName)
+        private static Tuple<string, bool> CheckPort(string portName)
         {
             var retval = false;
             SerialPort port = null;
@@ -220,7 +220,7 @@ namespace ZalraRo.IRLib
         {
             return Task.Factory.StartNew(() =>
             {
-                return task(portName);
+                return CheckPort(portName);
             });
         }
 
@@ -237,8 +237,7 @@ namespace ZalraRo.IRLib
             var isActive = false;
             foreach (var name in portNames)
             {
-                var task_pn = CheckPortAsync(name);
-                tasks.Add(task_pn);
+                tasks.Add(CheckPortAsync(name));
                 isActive = true;
             }
 

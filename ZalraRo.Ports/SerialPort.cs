@@ -35,10 +35,9 @@ namespace ZalraRo.Ports
                 tmpBuffer = (byte*)Module1.newArray(len);
                 try {
                     bytesRead = (int)Module1.serialRead(m_Impl, tmpBuffer, len);
-                    IntPtr tmpptr = new IntPtr(tmpBuffer);
                     // Marshal.Copy fills buffer from index 0 with bytesRead bytes and throws,
                     // rather than writing past the end, if buffer is shorter.
-                    Marshal.Copy(tmpptr, buffer, 0, bytesRead);
+                    Marshal.Copy(new IntPtr(tmpBuffer), buffer, 0, bytesRead);
                 } finally {
                     // Runs even when the read or copy throws, so tmpBuffer is handed to
                     // Module1.deleteArray on every path.

@@ -10,15 +10,15 @@ namespace Tests
     /// </summary>
     sealed class IRModule : IDisposable
     {
-        public readonly string PortName = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ir-module-" + Guid.NewGuid().ToString("N"));
+        public readonly string PortName = Path.Combine(Path.GetTempPath(), "ir-module-" + Guid.NewGuid().ToString("N"));
         readonly Process process;
 
         public IRModule()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(System.IO.Path.Combine(dir, "stubs", "ir-module")))
+            while (!File.Exists(Path.Combine(dir, "stubs", "ir-module")))
                 dir = Directory.GetParent(dir).FullName;
-            process = Process.Start(new ProcessStartInfo(System.IO.Path.Combine(dir, "stubs", "ir-module"), PortName) { UseShellExecute = false });
+            process = Process.Start(new ProcessStartInfo(Path.Combine(dir, "stubs", "ir-module"), PortName) { UseShellExecute = false });
             for (int i = 0; i < 100 && !File.Exists(PortName); i++)
                 Thread.Sleep(50);
         }

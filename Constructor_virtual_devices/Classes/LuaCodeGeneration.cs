@@ -29,8 +29,7 @@ namespace Constructor_virtual_devices.Classes
                 {
                     // The text is inserted unquoted into the Lua call, so it must already be valid
                     // Lua for a sleep duration.
-                    string ID = (string)com;
-                    Code += "fibaro:sleep(" + ID + ");";
+                    Code += "fibaro:sleep(" + com + ");";
                     Code += "\n";
                 }
             }
